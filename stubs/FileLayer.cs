@@ -397,11 +397,13 @@ namespace NationalInstruments.TestStand.PropertyLoader.Utility
     {
         private SequenceFileLoader mSequenceFileLoader;
         private ExportPluginOptions mExportPluginOptions;
+        private NumberFormatInfo mNumberFormat;
 
         public PropertyLoaderFileDataCreator(PropertyLoaderContext propertyLoaderContext, SequenceFileLoader sequenceFileLoader, ExportPluginOptions exportPluginOptions)
         {
             mSequenceFileLoader = sequenceFileLoader;
             mExportPluginOptions = exportPluginOptions;
+            mNumberFormat = MiscHelper.GetNumberFormat(exportPluginOptions.DecimalPoint);
         }
 
         /// <summary>
@@ -413,25 +415,16 @@ namespace NationalInstruments.TestStand.PropertyLoader.Utility
             ExportPluginOptions options = mExportPluginOptions;
             List<string> columns = new string[] { options.AddSequenceInformation ? "Sequence" : null, options.AddCategoryInformation ? "Category" : null,
                 options.UseAliasNameColumn ? "Alias" : "Property", "Value", options.AddTypeInformation ? "Type" : null }.Where(column => column != null).ToList();
-            LinkedList<List<CellData>> rows = new LinkedList<List<CellData>>();
-            AddRows(rows, mSequenceFileLoader.HeaderComments);
-            AddRows(rows, new List<IList<string>> { columns });
+            List<IList<string>> lines = new List<IList<string>>(mSequenceFileLoader.HeaderComments);
+            lines.Add(columns);
             foreach (SequenceFileItem item in mSequenceFileLoader.Items)
             {
-                AddRows(rows, item.Comments);
-                AddRows(rows, new List<IList<string>> { columns.ConvertAll(column => GetCell(item, column)) });
+                lines.AddRange(item.Comments);
+                lines.Add(columns.ConvertAll(column => GetCell(item, column)));
             }
 
-            AddRows(rows, mSequenceFileLoader.TrailingComments);
-            return rows;
-        }
-
-        private static void AddRows(LinkedList<List<CellData>> rows, List<IList<string>> cellsOfRows)
-        {
-            foreach (IList<string> cells in cellsOfRows)
-            {
-                rows.AddLast(cells.Select(cell => new CellData(cell)).ToList());
-            }
+            lines.AddRange(mSequenceFileLoader.TrailingComments);
+            return new LinkedList<List<CellData>>(lines.Select(cells => cells.Select(cell => new CellData(cell)).ToList()));
         }
 
         private string GetCell(SequenceFileItem item, string column)
@@ -440,7 +433,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.Utility
             if (column == "Value")
             {
                 return type == PropertyValueTypes.PropValType_Number
-                    ? item.Variable.GetValNumber("", PropertyOptions.PropOption_NoOptions).ToString(MiscHelper.GetNumberFormat(mExportPluginOptions.DecimalPoint))
+                    ? item.Variable.GetValNumber("", PropertyOptions.PropOption_NoOptions).ToString(mNumberFormat)
                     : item.Variable.ToString();
             }
 
