@@ -153,7 +153,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.Utility
             TrailingComments = new List<IList<string>>();
 
             // An alias's name holds dots, so each is one leaf right under Aliases.
-            IEnumerable<KeyValuePair<string, PropertyObject>> leaves = sequenceFile.Data.GetLeaves();
+            List<KeyValuePair<string, PropertyObject>> leaves = sequenceFile.Data.GetLeaves().ToList();
             Dictionary<string, string> aliases = leaves.Where(leaf => leaf.Key.StartsWith("Aliases.")).ToDictionary(leaf => leaf.Key.Substring(8), leaf => leaf.Value.ToString());
             foreach (KeyValuePair<string, PropertyObject> leaf in leaves.Where(leaf => !leaf.Key.StartsWith("Aliases.")))
             {
