@@ -174,7 +174,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DALDEVO
 
             if (options.Exists(CSVPluginConstants.FileFormatTypeLookup, PropertyOptions.PropOption_NoOptions))
             {
-                FlattenPropertyLoaderFile = (FlattenPropertyLoaderFile)(int)options.GetValNumber(CSVPluginConstants.FileFormatTypeLookup, PropertyOptions.PropOption_NoOptions);
+                FlattenPropertyLoaderFile = (FlattenPropertyLoaderFile)options.GetValNumber(CSVPluginConstants.FileFormatTypeLookup, PropertyOptions.PropOption_NoOptions);
             }
         }
 
