@@ -21,8 +21,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DALDEVO
         /// </summary>
         public NIPropertyLoaderPlugins()
         {
-            IPropertyLoaderPlugin csv = new CSVPropertyLoaderPlugin();
-            mPropertyLoaderPlugins.Add(csv);
+            mPropertyLoaderPlugins.Add(new CSVPropertyLoaderPlugin());
         }
 
         #region IReadOnlyCollection Members
