@@ -78,7 +78,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DALDEVO
         /// </summary>
         private void ReadFile()
         {
-            // If the give path does not exist, check if it can be found in search directories
+            // If the given path does not exist, check if it can be found in search directories
             string fileLocation = mPluginOptions.Path;
 
             if (!File.Exists(fileLocation))

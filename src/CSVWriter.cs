@@ -5,8 +5,8 @@ using NationalInstruments.TestStand.PropertyLoader.Utility;
 namespace NationalInstruments.TestStand.PropertyLoader.DALDEVO
 {
     /// <summary>
-    /// Saves sequence property values to a CSV file, merging in what an existing file already
-    /// holds.
+    /// Saves sequence property values to a CSV file, keeping the comments that an existing file
+    /// already holds.
     /// </summary>
     class CSVWriter
     {
